@@ -32,3 +32,52 @@ public sealed class DeviceSession
     /// </summary>
     public int Volume { get; set; } = 80;
 }
+
+public enum ContentKind { Live, Movie, Series, Episode }
+public enum AccessState { Waiting, Denied, Ready }
+public enum VideoSizingMode { Fit, Fill, Stretch, Original }
+
+public sealed record Account(string Server, string Username, string Password);
+public sealed record Category(string Id, string Name);
+
+public sealed record CatalogItem(string Id, string Title, ContentKind Kind, string CategoryId, string CategoryName, string Extension, string Plot)
+{
+    /// <summary>
+    /// Set by LiveCatalog.Build on a grouped channel; its Key then differs from every variant's key.
+    /// </summary>
+    public string? ChannelKey { get; init; }
+    public string[] Groups { get; init; } = [];
+    public CatalogItem[] Variants { get; init; } = [];
+    public bool SuppressedRegion { get; init; }
+    /// <summary>
+    /// The provider's stream address without the container; StreamUrl adds the current Extension,
+    /// so "item with { Extension = … }" plays another container. Empty for demo items.
+    /// </summary>
+    public string StreamBase { get; init; } = "";
+    public string PosterUrl { get; init; } = "";
+    public string BackdropUrl { get; init; } = "";
+    public string Year { get; init; } = "";
+    public string Genre { get; init; } = "";
+    public string Duration { get; init; } = "";
+    public string Rating { get; init; } = "";
+    public string Cast { get; init; } = "";
+    public string Director { get; init; } = "";
+    public string TrailerUrl { get; init; } = "";
+    public int EpisodeNumber { get; init; }
+
+    public string Key => ChannelKey is null ? $"{Kind}:{Id}" : "channel:" + ChannelKey;
+    public string StreamUrl => StreamBase.Length == 0 ? "" : $"{StreamBase}.{Extension}";
+    public string EpisodeLabel => EpisodeNumber > 0 ? $"Episódio {EpisodeNumber} · {Title}" : Title;
+    public string Badge => Kind switch
+    {
+        ContentKind.Live => "AO VIVO",
+        ContentKind.Movie => "FILME",
+        ContentKind.Series => "SÉRIE",
+        _ => "EPISÓDIO"
+    };
+    public string Caption => string.Join(" · ", new[] { CategoryName, Year }.Where(s => s.Length > 0));
+}
+
+public sealed record HomeRail(string Name, CatalogItem[] Items);
+public sealed record PosterRow(CatalogItem[] Items);
+public sealed record EpisodeDisplay(CatalogItem Item, string Label, string Plot, int Progress, string Status, string Action);

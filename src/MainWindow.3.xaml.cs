@@ -274,32 +274,6 @@ public partial class MainWindow
         UpdateContentView();
     }
 
-    public async Task VerifyLibraryAsync(string output)
-    {
-        await WaitForArtworkAsync();
-        RenderLibraryImage(output, "home.png");
-        SearchBox.Text = "malévola";
-        ActivateRoot(ContentMode.Movies);
-        ApplyFilter();
-        await WaitForArtworkAsync();
-        RenderLibraryImage(output, "search.png");
-        SearchBox.Text = "";
-        await ShowLibraryDetailsAsync(movies.First(item => item.TitleLabel.Contains("Malévola I")));
-        await WaitForArtworkAsync();
-        RenderLibraryImage(output, "movie-details.png");
-        await CloseLibraryAsync();
-        ActivateRoot(ContentMode.Series);
-        ApplyFilter();
-        await WaitForArtworkAsync();
-        RenderLibraryImage(output, "series.png");
-        var show = ApplyCollection(CatalogKind.Series).First();
-        await ShowLibraryDetailsAsync(show);
-        await WaitForArtworkAsync();
-        RenderLibraryImage(output, "series-details.png");
-        await CloseLibraryAsync();
-        factory = null!;
-    }
-
     private async Task WaitForArtworkAsync()
     {
         await Dispatcher.Yield(DispatcherPriority.ApplicationIdle);

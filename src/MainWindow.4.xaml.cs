@@ -17,18 +17,99 @@ namespace BrineNor.Windows;
 
 public partial class MainWindow
 {
-    readonly DispatcherTimer ambientIdleTimer = new() { Interval = TimeSpan.FromMinutes(2) };
-    readonly DispatcherTimer ambientRotationTimer = new() { Interval = TimeSpan.FromSeconds(12) };
-    CatalogItem[] ambientItems = [];
     CatalogItem[] libraryItems = [];
-    DateTime lastActivity;
-    int ambientIndex;
-    bool ambientActive;
     bool detailsRequested;
     readonly Dictionary<string, CatalogDetails> detailsCache = new();
     PosterRow[] posterRows = [];
     int posterColumns = 1;
     int posterPage;
+    /// <summary>
+    /// A font size: the short window's placeholder icon and the library title share it.
+    /// </summary>
+    const double PosterPageSize = 34;
+    readonly bool demo;
+    readonly bool preview;
+    readonly SessionStore store = new();
+    readonly DeviceSession session;
+    readonly PlaybackEngine engine = new();
+    /// <summary>
+    /// Cancelled once when the window starts closing; every request of the window is linked to it.
+    /// </summary>
+    readonly CancellationTokenSource lifetime = new();
+    readonly WindowPresentation presentation;
+    readonly CatalogCache diskCache = new();
+    readonly WindowsUpdates updates = new();
+    readonly Dictionary<ContentKind, Catalog> cache = new();
+    readonly HttpClient catalogHttp = new();
+    readonly HttpClient activationHttp = new();
+    readonly DispatcherTimer accessTimer = new() { Interval = TimeSpan.FromSeconds(30) };
+    readonly DispatcherTimer playerTimer = new() { Interval = TimeSpan.FromMilliseconds(500) };
+    readonly DispatcherTimer searchTimer = new() { Interval = TimeSpan.FromMilliseconds(300) };
+    /// <summary>
+    /// Hides the fullscreen controls after 3 seconds without movement.
+    /// </summary>
+    readonly DispatcherTimer controlsTimer = new() { Interval = TimeSpan.FromSeconds(3) };
+    /// <summary>
+    /// Counts the next episode down one second at a time.
+    /// </summary>
+    readonly DispatcherTimer nextEpisodeTimer = new() { Interval = TimeSpan.FromSeconds(1) };
+    ContentControl? controlsHost;
+    ContentKind section;
+    Catalog catalog = new([], []);
+    XtreamClient? provider;
+    Account? account;
+    CatalogItem? playing;
+    PlaybackSnapshot? snapshot;
+    bool fullscreen;
+    bool compact;
+    bool closing;
+    bool closeReady;
+    bool checking;
+    bool checkingUpdate;
+    bool loading;
+    bool changingFilters;
+    bool favoritesOnly;
+    bool showingLibraryDetails;
+    bool showingLibraryPlayer;
+    bool detailsLoading;
+    CatalogDetails? libraryDetails;
+    bool libraryVerification;
+    bool libraryFilterDirty;
+    string? focusedPosterKey;
+    CatalogItem[] channelQueue = [];
+    int playbackRequest;
+    int playbackAttempt;
+    bool playbackConfirmed;
+    bool playbackLoading;
+    string playbackLoadingStage = "";
+    float? playbackBufferPercent;
+    CancellationTokenSource? playbackGeneration;
+    DateTime loadingStarted;
+    DateTime progressSaved;
+    int recoveringRequest = -1;
+    LiveRecoveryPlan? recoveryPlan;
+    VodRecoveryPlan? vodRecoveryPlan;
+    PlaybackAttempt? activeAttempt;
+    CatalogItem? retryPlayback;
+    CatalogItem? queuedEpisode;
+    int nextEpisodeSeconds;
+    long subtitleDelayMicroseconds;
+    bool syncingTracks;
+    bool syncingQuality;
+    bool syncingChannel;
+    bool buildingSeasons;
+    VideoSizingMode videoSizingMode;
+    Point lastMousePoint;
+    int lastVolume;
+    bool preferencesReady;
+    Task persistence = Task.CompletedTask;
+    WindowsUpdate? availableUpdate;
+    string? preparedUpdate;
+    CancellationTokenSource? updateCancellation;
+    CancellationTokenSource? filterCancellation;
+    CancellationTokenSource? catalogCancellation;
+    CancellationTokenSource? detailsCancellation;
+    CancellationTokenSource? epgCancellation;
 
     public MainWindow(bool demo = false, bool preview = false)
     {
@@ -99,7 +180,7 @@ public partial class MainWindow
             // The window may close while the activation request is pending. Nothing is changed in
             // that case.
             if (closing) return;
-            if (result.State == AccessState.Approved && result.Account is { } authorized)
+            if (result.State == AccessState.Ready && result.Account is { } authorized)
             {
                 // Reference inequality with the current account decides whether the provider
                 // client, caches and home view are rebuilt. Renewing the same account keeps

@@ -17,7 +17,7 @@ public partial class MainWindow : Window
     /// Runs the library self-check end to end and writes library-checks.json into output. The
     /// report file is written and the window closed even when a step throws.
     /// </summary>
-    private async Task VerifyLibraryAsync(string output)
+    public async Task VerifyLibraryAsync(string output)
     {
         System.IO.Directory.CreateDirectory(output);
         var checks = new List<object>();
@@ -32,7 +32,7 @@ public partial class MainWindow : Window
             libraryVerification = true;
             var saved = store.Load();
             AccessResult result = await new BrineNor.Windows.Services.ActivationClient(activationHttp).LoadAsync(saved, lifetime.Token);
-            Check("authorized-account", result.State == AccessState.Authorized && result.Account != null);
+            Check("authorized-account", result.State == AccessState.Ready && result.Account != null);
             account = result.Account;
             provider = new BrineNor.Windows.Services.XtreamClient(catalogHttp, account);
             session.Favorites = Enumerable.ToHashSet(saved.Favorites);

@@ -219,7 +219,7 @@ namespace BrineNor.Windows
             return "Reconectando ao conteúdo…";
         }
 
-        private void ShowPlaybackLoading(string stage, float? percent)
+        private void ShowPlaybackLoading(string stage, float? percent = null)
         {
             if (playing == null)
             {

@@ -1,7 +1,6 @@
 using LibVLCSharp.Shared;
 using LibVLCSharp.WPF;
 using BrineNor.Windows.Controls;
-using BrineNor.Windows.Models;
 using BrineNor.Windows.Services;
 using Microsoft.Win32;
 using System;

@@ -21,7 +21,7 @@ public sealed class VodRecoveryPlan
         if (item.Kind is not (ContentKind.Movie or ContentKind.Episode)) throw new ArgumentException("A recuperação VOD aceita apenas filmes e episódios.", nameof(item));
         // The title's own extension comes first, blanks and duplicates in any case are dropped,
         // and at most three formats are kept; for example "mkv" gives mkv, mp4, ts.
-        attempts = [item.Extension, "mp4", "mkv", "ts"]
+        attempts = new[] { item.Extension, "mp4", "mkv", "ts" }
             .Where(extension => !string.IsNullOrWhiteSpace(extension))
             .Distinct(StringComparer.OrdinalIgnoreCase)
             .Take(3)
