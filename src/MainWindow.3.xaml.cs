@@ -434,89 +434,83 @@ public partial class MainWindow
         {
             return;
         }
-        var generation = new CancellationTokenSource();
-        // The new source is created before the old one is cancelled, so there is no moment when
-        // playbackGeneration points at a cancelled source that a queued start could still read.
-        playbackGeneration?.Cancel();
-        playbackGeneration = generation;
-        var lease = playback;
         var request = ++playbackRequest;
         playing = item;
-        if (item.Kind == ContentKind.Movie || item.Kind == ContentKind.Episode)
+        var source = item;
+        if (item.Kind == ContentKind.Live)
         {
-            stream = item.StreamUrl;
+            // A fresh start builds the plan from the stream that last proved stable and the chosen
+            // quality; a recovery start plays the attempt PlaybackFailedAsync moved the plan to.
+            if (!recoveringSource)
+            {
+                recoveryPlan = new LiveRecoveryPlan(item, session.StableStreams.GetValueOrDefault(item.Key), session.PreferredQualityRank);
+                vodRecoveryPlan = null;
+                playbackAttempt = 1;
+                // The player's channel list is the list on screen, which ApplyFilterAsync then keeps
+                // it following while the channel plays.
+                channelQueue = ItemsList.Items.OfType<CatalogItem>().Where(i => i.Kind == ContentKind.Live).ToArray();
+                UpdateChannelControls();
+                RefreshQualityOptions(item);
+            }
+            activeAttempt = recoveryPlan!.Current;
+            source = activeAttempt.Source with { Extension = activeAttempt.Hls ? "m3u8" : "ts" };
         }
         else if (!recoveringSource)
         {
-            var plan = provider!.LiveRecoveryPlan();
-            recoveryPlan = plan.GetEnumerator();
-            recoveryPlan.MoveNext();
-            stream = plan.Current.StreamUrl;
+            vodRecoveryPlan = new VodRecoveryPlan(item);
+            recoveryPlan = null;
+            activeAttempt = null;
             playbackAttempt = 1;
-            vodRecoveryPlan?.Dispose();
-            vodRecoveryPlan = null;
-            activeAttempt = new PlaybackAttempt(item, item.StreamUrl);
         }
         playbackConfirmed = false;
         loadingStarted = DateTime.UtcNow;
         recoveringRequest = -1;
         progressSaved = DateTime.UtcNow;
+        // Every attempt gets its own health, so the silence of a failed attempt is not counted
+        // against the next. On-demand titles may be produced on request (the loading guidance keeps
+        // the viewer waiting past 28 s), so they get longer before silence counts as a stall.
+        playbackHealth = new PlaybackHealth(DateTime.UtcNow, item.Kind == ContentKind.Live ? null : TimeSpan.FromSeconds(45));
         PlayingLabel.Text = "Abrindo · " + item.Title;
         StatusLabel.Text = "Conectando e recuperando a fonte mais confiável disponível.";
         ShowPlaybackLoading("Conectando ao conteúdo…");
-        NextEpisodeCard.Visibility = Visibility.Collapsed;
-        nextEpisode = null;
-        var wasPlayingBeforeSwitch = playback?.IsPlaying == true;
-        // Bumped here and again after Create, so a deferred start queued by an earlier call sees a
-        // different attachment number and gives up, even if its request number still matches.
-        playbackAttachment++;
-        // Pauses the old player before its lease is disposed, so it stops rendering while the next
-        // instance is built.
-        playback?.Player.SetPause(true);
+        NextEpisodePanel.Visibility = Visibility.Collapsed;
+        queuedEpisode = null;
+        StopButton.IsEnabled = true;
+        // Resumes from the saved position. Live channels never seek.
+        var resume = item.Kind == ContentKind.Live ? 0 : session.Progress.GetValueOrDefault(item.Key);
+        LibVLCSharp.Shared.MediaPlayer? player;
         try
         {
-            lease?.Dispose();
-            playback = factory.Create(stream, item.Kind == ContentKind.Movie || item.Kind == ContentKind.Episode, item.Kind == ContentKind.Live ? 30000 : 0, item.Kind == ContentKind.Live, movieProxySource?.AccessToken);
+            // Live gets a few seconds of network cache to ride out the provider's short route
+            // changes; on-demand titles keep the engine's default.
+            player = await engine.PlayAsync(request, new Uri(source.StreamUrl), (int)VolumeSlider.Value, resume, lifetime.Token, item.Kind == ContentKind.Live ? 3000 : 1500);
         }
-        catch (Exception ex)
+        catch (Exception ex) when (ex is VLCException or DllNotFoundException or BadImageFormatException or ArgumentException or InvalidOperationException)
         {
-            await PlaybackFailedWithMessageAsync(ex.Message);
+            // A missing native player or a start it refuses goes through recovery and then the
+            // retry offer, like an error reported by the player, unless a newer start took over.
+            if (request == playbackRequest)
+            {
+                await PlaybackFailedAsync();
+            }
             return;
         }
-        Video.MediaPlayer = playback.Player;
-        // Resumes from the saved position. Live channels never seek.
-        if (item.Kind != ContentKind.Live && session.Progress.TryGetValue(item.Key, out var position) && position > 0)
+        catch (OperationCanceledException)
         {
-            playback.Player.Time = position;
+            // The window is closing.
+            return;
         }
-        var attachment = ++playbackAttachment;
-        var current = playback;
-        // The new player starts later, at Loaded priority. After each delay the callback checks
-        // that nothing replaced it: the generation token, the request number, the attachment
-        // counter and the playback instance must all still match. If any changed, a newer
-        // StartPlaybackAsync has taken over and this one must not call Play.
-        Dispatcher.BeginInvoke(async () =>
+        // No player, or a newer start or stop since, means this request went stale.
+        if (player is null || request != playbackRequest)
         {
-            await Task.Delay(650, generation.Token);
-            if (generation.IsCancellationRequested || request != playbackRequest || attachment != playbackAttachment || playback != current || closing)
-            {
-                return;
-            }
-            // Switching away from something that was already playing waits longer: 1000 ms more
-            // for on-demand titles, 350 ms for live channels.
-            if (wasPlayingBeforeSwitch)
-            {
-                var delay = item.Kind == ContentKind.Movie || item.Kind == ContentKind.Episode ? 1000 : 350;
-                await Task.Delay(delay, generation.Token);
-                if (generation.IsCancellationRequested || request != playbackRequest || attachment != playbackAttachment || playback != current || closing)
-                {
-                    return;
-                }
-            }
-            Video.MediaPlayer = current.Player;
-            current.Player.Play();
-        }, DispatcherPriority.Loaded);
-        await Task.CompletedTask;
+            return;
+        }
+        Video.MediaPlayer = player;
+        Video.Visibility = Visibility.Visible;
+        PlayerPlaceholder.Visibility = Visibility.Collapsed;
+        UpdateLoadingSurface();
+        PlacePlayerControls();
+        playerTimer.Start();
     }
 
     private async Task PlaybackFailedAsync()
@@ -589,22 +583,50 @@ public partial class MainWindow
 
     private async Task UpdatePlaybackAsync()
     {
-        retryOverlay.Visibility = Visibility.Collapsed;
-        if (playback is null || playing is null)
+        if (playing is null)
         {
             return;
         }
-        if (playing.Kind == ContentKind.Live)
+        UpdatePlaybackLoadingTime();
+        var request = playbackRequest;
+        // A null reading is a skipped tick: the engine was busy with a start or a command.
+        if (await engine.ReadAsync() is not { } current || request != playbackRequest || playing is null || closing)
         {
             return;
         }
-        var state = playback.Player.State;
+        snapshot = current;
+        var live = playing.Kind == ContentKind.Live;
+        SeekSlider.IsEnabled = current.Seekable && !live;
+        // The slider is left where the viewer is dragging it.
+        if (!SeekSlider.IsMouseCaptureWithin)
+        {
+            SeekSlider.Value = current.Position * 1000;
+        }
+        TimeLabel.Text = FormatTime(current.Time) + " / " + FormatTime(current.Length);
+        var now = DateTime.UtcNow;
+        if (playbackHealth.Observe(now, current.Time, current.Playing, current.State == VLCState.Paused, current.State is VLCState.Opening or VLCState.Buffering))
+        {
+            await PlaybackFailedAsync();
+            return;
+        }
+        if (live)
+        {
+            // The attempt that proved stable is where the channel's next start begins; it is
+            // saved when it changes, not on every tick.
+            var stable = activeAttempt is { } attempt && playbackHealth.IsStable(now) ? new PlaybackPreference(attempt.Source.Id, attempt.Hls) : null;
+            if (stable is not null && session.StableStreams.GetValueOrDefault(playing.Key) != stable)
+            {
+                session.StableStreams[playing.Key] = stable;
+                Persist();
+            }
+            return;
+        }
         // Progress is saved at most once every 5 s, and only while playing.
-        if (state == VLCState.Playing && DateTime.UtcNow - progressSaved > TimeSpan.FromSeconds(5))
+        if (current.State == VLCState.Playing && now - progressSaved > TimeSpan.FromSeconds(5))
         {
             SaveProgress();
             Persist();
-            progressSaved = DateTime.UtcNow;
+            progressSaved = now;
         }
     }
 
