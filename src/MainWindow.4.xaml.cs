@@ -27,7 +27,7 @@ public partial class MainWindow
     /// A font size: the short window's placeholder icon and the library title share it.
     /// </summary>
     const double PosterPageSize = 34;
-    readonly bool demo;
+    bool demo;
     readonly bool preview;
     readonly SessionStore store = new();
     readonly DeviceSession session;
@@ -83,13 +83,13 @@ public partial class MainWindow
     bool playbackLoading;
     string playbackLoadingStage = "";
     float? playbackBufferPercent;
-    CancellationTokenSource? playbackGeneration;
     DateTime loadingStarted;
     DateTime progressSaved;
     int recoveringRequest = -1;
     LiveRecoveryPlan? recoveryPlan;
     VodRecoveryPlan? vodRecoveryPlan;
     PlaybackAttempt? activeAttempt;
+    PlaybackHealth playbackHealth = new(DateTime.UtcNow);
     CatalogItem? retryPlayback;
     CatalogItem? queuedEpisode;
     int nextEpisodeSeconds;
@@ -212,14 +212,7 @@ public partial class MainWindow
             }
             else if (result.State == AccessState.Denied)
             {
-                // Denial drops the account and erases every per-account record, including the
-                // fingerprint. A later approval is then always treated as a new account.
-                await ClearAccountAsync();
-                await diskCache.ClearAsync();
-                session.Token = null; session.AccountFingerprint = null; session.Favorites.Clear(); session.Progress.Clear(); session.Durations.Clear(); session.Watched.Clear(); session.Recent.Clear(); session.StableStreams.Clear(); Persist();
-                CatalogPanel.Visibility = Visibility.Collapsed; ActivationPanel.Visibility = Visibility.Visible;
-                ActivationMessage.Text = result.Message;
-                accessTimer.Interval = TimeSpan.FromSeconds(30);
+                await DropAccountAsync(result.Message);
             }
             else
             {
@@ -237,6 +230,21 @@ public partial class MainWindow
         }
         catch (OperationCanceledException) { }
         finally { checking = false; RetryButton.IsEnabled = true; }
+    }
+
+    /// <summary>
+    /// Drops the account and erases every per-account record, including the fingerprint, then
+    /// shows the activation panel with message. A later approval is then always treated as a new
+    /// account. Used by a denial and by "Sair da conta".
+    /// </summary>
+    async Task DropAccountAsync(string message)
+    {
+        await ClearAccountAsync();
+        await diskCache.ClearAsync();
+        session.Token = null; session.AccountFingerprint = null; session.Favorites.Clear(); session.Progress.Clear(); session.Durations.Clear(); session.Watched.Clear(); session.Recent.Clear(); session.StableStreams.Clear(); Persist();
+        CatalogPanel.Visibility = Visibility.Collapsed; ActivationPanel.Visibility = Visibility.Visible;
+        ActivationMessage.Text = message;
+        accessTimer.Interval = TimeSpan.FromSeconds(30);
     }
 
     async Task ClearAccountAsync()

@@ -1,6 +1,7 @@
 using BrineNor.Windows.Services;
 using Microsoft.Win32;
 using System.ComponentModel;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net.Http;
@@ -133,6 +134,57 @@ public partial class MainWindow : Window
         await CheckAccessAsync();
     }
 
+    private void DemoClick(object sender, RoutedEventArgs e)
+    {
+        // Enters the mode --demo starts: fictitious titles only. The demo flag keeps the access
+        // check, playback and saving off, and, as with --demo, network changes are not watched.
+        demo = true;
+        accessTimer.Stop();
+        NetworkChange.NetworkAvailabilityChanged -= NetworkAvailabilityChanged;
+        PreparePreview(true);
+    }
+
+    private void SiteClick(object sender, RoutedEventArgs e)
+    {
+        // The site is the host the update feed is served from.
+        try { Process.Start(new ProcessStartInfo(new Uri(WindowsUpdates.Feed).GetLeftPart(UriPartial.Authority)) { UseShellExecute = true }); }
+        catch { ActivationMessage.Text = "Não foi possível abrir o site neste aparelho."; }
+    }
+
+    private async void SwitchAccountClick(object sender, RoutedEventArgs e)
+    {
+        // The demo has no account, and nothing stored belongs to it.
+        if (demo) return;
+        await DropAccountAsync("Você saiu da conta. Para entrar de novo, informe o código deste aparelho ao responsável pelo seu acesso.");
+    }
+
+    private void LogoutClick(object sender, RoutedEventArgs e) => Close();
+
+    /// <summary>
+    /// Raised on a background thread, so the window is only touched through Dispatch.
+    /// </summary>
+    private void NetworkAvailabilityChanged(object? sender, NetworkAvailabilityEventArgs e)
+    {
+        Dispatch(async () =>
+        {
+            if (!e.IsAvailable)
+            {
+                SetConnectionState("Sem conexão com a internet", false);
+                return;
+            }
+            SetConnectionState("Conexão restabelecida", true);
+            // Without an account the access check runs again. With one, only a view whose load
+            // failed is reloaded, so playback and open details are left alone.
+            if (account is null) await CheckAccessAsync();
+            else if (RetryCatalogButton.Visibility == Visibility.Visible)
+            {
+                RetryCatalogButton.Visibility = Visibility.Collapsed;
+                if (homeVisible) await LoadHomeAsync(true);
+                else await LoadSectionAsync(section, true);
+            }
+        });
+    }
+
     private void CopyCodeClick(object sender, RoutedEventArgs e)
     {
         try
@@ -167,7 +219,8 @@ public partial class MainWindow : Window
     private async void RetryCatalogClick(object sender, RoutedEventArgs e)
     {
         RetryCatalogButton.Visibility = Visibility.Collapsed;
-        await LoadSectionAsync(section, true);
+        if (homeVisible) await LoadHomeAsync(true);
+        else await LoadSectionAsync(section, true);
     }
 
     private void ClearFiltersClick(object sender, RoutedEventArgs e)
@@ -275,6 +328,45 @@ public partial class MainWindow : Window
         {
             e.Handled = true;
             await OpenSelectionAsync();
+        }
+    }
+
+    /// <summary>
+    /// The player shortcuts the "Reproduzir" tooltip promises: F11 fullscreen, P/N previous/next
+    /// channel, Space pause, Esc leaves fullscreen or else stops, M mute. Only while the catalogue
+    /// is shown and usable, never while typing a search, and never with a modifier held.
+    /// </summary>
+    private async void PlayerShortcutKeyDown(object sender, KeyEventArgs e)
+    {
+        if (CatalogPanel.Visibility != Visibility.Visible || !CatalogPanel.IsEnabled || SearchBox.IsKeyboardFocusWithin || Keyboard.Modifiers != ModifierKeys.None) return;
+        // Handled is set before any await, while the key is still being routed.
+        switch (e.Key)
+        {
+            case Key.F11:
+                e.Handled = true;
+                ToggleFullscreen();
+                break;
+            case Key.P or Key.N:
+                e.Handled = true;
+                await StepChannelAsync(e.Key == Key.N ? 1 : -1);
+                break;
+            // Without something to pause, Space still presses the focused button.
+            case Key.Space when PauseButton.IsEnabled:
+                e.Handled = true;
+                PauseClick(sender, e);
+                break;
+            case Key.Escape when fullscreen:
+                e.Handled = true;
+                ToggleFullscreen();
+                break;
+            case Key.Escape when playing is not null:
+                e.Handled = true;
+                StopClick(sender, e);
+                break;
+            case Key.M:
+                e.Handled = true;
+                MuteClick(sender, e);
+                break;
         }
     }
 

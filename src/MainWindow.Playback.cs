@@ -325,6 +325,23 @@ namespace BrineNor.Windows
             await StepChannelAsync(1);
         }
 
+        private async Task StepChannelAsync(int delta)
+        {
+            // Stepping is relative to the live channel playing; with one channel or none in the
+            // queue there is nowhere to go.
+            if (channelQueue.Length < 2 || playing is not { Kind: ContentKind.Live } current)
+            {
+                return;
+            }
+            var index = Array.FindIndex(channelQueue, i => i.Key == current.Key);
+            // Both ends wrap around. A channel the filter has dropped from the queue steps to the
+            // first channel forwards and to the last backwards.
+            var next = index < 0
+                ? (delta > 0 ? 0 : channelQueue.Length - 1)
+                : ((index + delta) % channelQueue.Length + channelQueue.Length) % channelQueue.Length;
+            await StartPlaybackAsync(channelQueue[next], false);
+        }
+
         public void PreparePlaybackPreview()
         {
             // The channel queue is taken from the live items in the list as currently filtered, so

@@ -247,6 +247,69 @@ namespace BrineNor.Windows
             return value;
         }
 
+        private async Task LoadHomeAsync(bool refresh = false)
+        {
+            if (closing) return;
+            // The home load takes over the catalogue request, so a section still loading cannot
+            // overwrite the dashboard, and opening a section cancels this load in turn.
+            catalogCancellation?.Cancel();
+            catalogCancellation?.Dispose();
+            var request = CancellationTokenSource.CreateLinkedTokenSource(lifetime.Token);
+            var token = request.Token;
+            catalogCancellation = request;
+            // Leaving a section stops what it was playing, as LoadSectionAsync does.
+            if (playing != null) await StopPlaybackAsync();
+            if (request.IsCancellationRequested || closing) return;
+            homeVisible = true;
+            UpdateContentView();
+            UpdateNavigation();
+            SectionTitle.Text = "Início";
+            SetLoading(true); RetryCatalogButton.Visibility = Visibility.Collapsed; StatusLabel.Text = "Carregando o início…";
+            try
+            {
+                var loaded = await Task.WhenAll(HomeCatalogAsync(ContentKind.Live, refresh), HomeCatalogAsync(ContentKind.Movie, refresh), HomeCatalogAsync(ContentKind.Series, refresh));
+                if (request.IsCancellationRequested || closing) return;
+                // Channels are grouped as in the live section, so their keys are the ones that
+                // history and the section use.
+                var live = (await Task.Run(() => LiveCatalog.Build(loaded[0], token), token)).Items;
+                if (request.IsCancellationRequested || closing) return;
+                var movies = loaded[1].Items;
+                var series = loaded[2].Items;
+                var all = live.Concat(movies).Concat(series).ToArray();
+                string[] sports = ["esporte", "futebol", "sport", "espn"];
+                var rails = new List<HomeRail>();
+                AddRail("Continuar assistindo", TakeDistinct(all.Where(IsInProgress).OrderByDescending(ContinueWatchingOrder)), rails);
+                AddRail("Vistos recentemente", TakeDistinct(all.Where(i => session.Recent.ContainsKey(i.Key)).OrderByDescending(RecentlyWatchedOrder)), rails);
+                AddRail("Esportes", TakeDistinct(live.Where(i => MatchesAnyTerm(i, sports))), rails);
+                AddRail("Canais ao vivo", TakeDistinct(live), rails);
+                AddRail("Filmes", TakeDistinct(movies), rails);
+                AddRail("Séries", TakeDistinct(series), rails);
+                AddRail("Seu histórico", TakeDistinct(all.Where(HasViewingHistory).OrderByDescending(HistoryOrder)), rails);
+                HomeRails.ItemsSource = rails;
+                // Posters of films and series come first, so they fill the ambient list before
+                // channel logos.
+                SetAmbientItems(movies.Concat(series).Concat(live));
+                StatusLabel.Text = demo ? "Demonstração visual · conteúdo fictício · reprodução indisponível." : "Catálogo atualizado. Escolha um título para assistir.";
+                if (!demo) SetConnectionState("Catálogo online", true);
+            }
+            catch (OperationCanceledException) when (request.IsCancellationRequested)
+            {
+            }
+            catch (Exception ex) when (ex is HttpRequestException or JsonException or InvalidDataException or OperationCanceledException)
+            {
+                if (request.IsCancellationRequested || closing) return;
+                StatusLabel.Text = "Não conseguimos carregar o início. Confira a conexão e tente novamente.";
+                SetConnectionState(NetworkInterface.GetIsNetworkAvailable() ? "Catálogo indisponível" : "Sem conexão com a internet", false);
+                RetryCatalogButton.Visibility = Visibility.Visible;
+            }
+            finally
+            {
+                // As in LoadSectionAsync, only the request that still owns catalogCancellation
+                // clears the loading state.
+                if (ReferenceEquals(catalogCancellation, request) && !closing) SetLoading(false);
+            }
+        }
+
         private async void HomeCardClick(object sender, RoutedEventArgs e)
         {
             if (sender is not Button { Tag: CatalogItem item }) return;
