@@ -136,7 +136,7 @@ public partial class MainWindow
         SidebarVersion.Text = $"Versão {AppInfo.Version}";
         catalogHttp.DefaultRequestHeaders.UserAgent.ParseAdd(AppInfo.UserAgent);
         activationHttp.DefaultRequestHeaders.UserAgent.ParseAdd(AppInfo.UserAgent);
-        accessTimer.Tick += async (_, _) => await CheckAccessAsync();
+        accessTimer.Tick += AccessTimerTick;
         playerTimer.Tick += async (_, _) => await UpdatePlaybackAsync();
         searchTimer.Tick += (_, _) => { searchTimer.Stop(); ApplyFilter(); };
         controlsTimer.Tick += (_, _) => HideIdleControls();
