@@ -272,14 +272,22 @@ public partial class MainWindow
         ResetDetails();
     }
 
+    /// <summary>
+    /// One catalogue load at a time: a new one (a section or the home dashboard) cancels the one
+    /// before it, and the window's lifetime cancels both.
+    /// </summary>
+    CancellationTokenSource BeginCatalogRequest()
+    {
+        catalogCancellation?.Cancel();
+        catalogCancellation?.Dispose();
+        return catalogCancellation = CancellationTokenSource.CreateLinkedTokenSource(lifetime.Token);
+    }
+
     async Task LoadSectionAsync(ContentKind kind, bool refresh = false)
     {
         if (closing) return;
-        catalogCancellation?.Cancel();
-        catalogCancellation?.Dispose();
-        var request = CancellationTokenSource.CreateLinkedTokenSource(lifetime.Token);
+        var request = BeginCatalogRequest();
         var token = request.Token;
-        catalogCancellation = request;
         var sameSection = section == kind;
         // Switching within the live section keeps the current channel playing. Any move to another
         // section, or reloading movies or series, stops playback first.

@@ -252,11 +252,8 @@ namespace BrineNor.Windows
             if (closing) return;
             // The home load takes over the catalogue request, so a section still loading cannot
             // overwrite the dashboard, and opening a section cancels this load in turn.
-            catalogCancellation?.Cancel();
-            catalogCancellation?.Dispose();
-            var request = CancellationTokenSource.CreateLinkedTokenSource(lifetime.Token);
+            var request = BeginCatalogRequest();
             var token = request.Token;
-            catalogCancellation = request;
             // Leaving a section stops what it was playing, as LoadSectionAsync does.
             if (playing != null) await StopPlaybackAsync();
             if (request.IsCancellationRequested || closing) return;
