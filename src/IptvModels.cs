@@ -76,6 +76,15 @@ public sealed record CatalogItem(string Id, string Title, ContentKind Kind, stri
         _ => "EPISÓDIO"
     };
     public string Caption => string.Join(" · ", new[] { CategoryName, Year }.Where(s => s.Length > 0));
+    /// <summary>
+    /// Whether a key is a favourite; the window points it at its session's favourites.
+    /// </summary>
+    public static Func<string, bool> IsFavorite { get; set; } = _ => false;
+    /// <summary>
+    /// Bound by the star of the channel list; WPF converts the text to a Visibility.
+    /// </summary>
+    [System.Text.Json.Serialization.JsonIgnore]
+    public string FavoriteVisibility => IsFavorite(Key) ? "Visible" : "Collapsed";
 }
 
 public sealed record HomeRail(string Name, CatalogItem[] Items);

@@ -65,7 +65,7 @@ public partial class MainWindow : Window
         CatalogBody.Margin = fullscreen ? new Thickness(0) : new Thickness(shortWindow ? 12 : 20, shortWindow ? 10 : 18, shortWindow ? 12 : 20, 12);
         WelcomeLabel.Visibility = shortWindow ? Visibility.Collapsed : Visibility.Visible;
         SectionTitle.FontSize = shortWindow ? 23 : 28;
-        SelectedPlot.Visibility = shortWindow || section == ContentKind.Live ? Visibility.Collapsed : Visibility.Visible;
+        SelectedPlot.Visibility = shortWindow ? Visibility.Collapsed : Visibility.Visible;
         SelectedBadge.Visibility = shortWindow ? Visibility.Collapsed : Visibility.Visible;
         DetailPanel.Padding = new Thickness(shortWindow ? 12 : 18);
         SelectedTitle.FontSize = shortWindow ? 18 : 21;
@@ -83,8 +83,9 @@ public partial class MainWindow : Window
     {
         if (CatalogPanel.Visibility != Visibility.Visible) return;
         // Entering fullscreen is allowed only when a player is shown (live section or library
-        // player); leaving is always allowed so the user can never be stuck in fullscreen.
-        if (!fullscreen && section != ContentKind.Live && !showingLibraryPlayer) return;
+        // player, never Início); leaving is always allowed so the user can never be stuck in
+        // fullscreen.
+        if (!fullscreen && (homeVisible || (section != ContentKind.Live && !showingLibraryPlayer))) return;
         fullscreen = !fullscreen;
         if (!preview)
         {

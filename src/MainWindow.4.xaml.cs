@@ -119,6 +119,7 @@ public partial class MainWindow
         // nothing from a real device appears or is written over.
         session = demo || preview ? new DeviceSession { InstallationId = "BRINENOR-DEMO", Secret = new string('0', 64) } : store.Load();
         InitializeComponent();
+        CatalogItem.IsFavorite = key => session.Favorites.Contains(key);
         SortBox.ItemsSource = new[] { new Category("az", "Nome A–Z"), new Category("za", "Nome Z–A"), new Category("year", "Mais recentes"), new Category("year_asc", "Mais antigos"), new Category("rating", "Melhor avaliação"), new Category("provider", "Ordem do catálogo") };
         SortBox.SelectedValue = "az";
         VolumeSlider.Value = Math.Clamp(session.Volume, 0, 100);
@@ -298,6 +299,7 @@ public partial class MainWindow
         if (request.IsCancellationRequested || closing) return;
         ClearLibraryState();
         section = kind;
+        homeVisible = false;
         UpdateContentView();
         if (!sameSection) favoritesOnly = false;
         BackButton.Visibility = Visibility.Collapsed;
@@ -346,9 +348,10 @@ public partial class MainWindow
             }
             if (request.IsCancellationRequested || closing) return;
             // The raw catalog is cached per kind. The live grouping below is rebuilt from it on
-            // each load.
+            // each load; as in LoadHomeAsync, small sources (the demo among them, so a preview
+            // renders the live list) are grouped on the UI thread.
             cache[kind] = loaded;
-            var display = kind == ContentKind.Live ? await Task.Run(() => LiveCatalog.Build(loaded, token), token) : loaded;
+            var display = kind != ContentKind.Live ? loaded : loaded.Items.Count < 100 ? LiveCatalog.Build(loaded, token) : await Task.Run(() => LiveCatalog.Build(loaded, token), token);
             if (request.IsCancellationRequested || closing) return;
             // Live entries are grouped into items with several variants. If any variant key is a
             // favourite, the grouped item's own key is added too, so the favourites filter still

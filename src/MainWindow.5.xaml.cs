@@ -235,8 +235,10 @@ public partial class MainWindow : Window
         UpdateNavigation();
     }
 
-    private void RecentClick(object sender, RoutedEventArgs e)
+    private async void RecentClick(object sender, RoutedEventArgs e)
     {
+        // From Início the current section opens first, then shows its list.
+        if (homeVisible) await LoadSectionAsync(section);
         favoritesOnly = false;
         SearchBox.Text = "";
         // Setting the category raises CategoryChanged, which applies the filter; no explicit call
@@ -274,17 +276,21 @@ public partial class MainWindow : Window
 
     private async void FavoritesClick(object sender, RoutedEventArgs e)
     {
+        // From Início the current section opens first and then shows its favorites, whatever
+        // filter it kept.
+        var fromHome = homeVisible;
+        if (fromHome) await LoadSectionAsync(section);
         if (section is not ContentKind.Live && showingLibraryDetails) await CloseLibraryAsync();
         // Live channels show favorites through the "@favorites" category entry, toggled back to
         // all; other sections use a flag and clear the category.
         if (section is ContentKind.Live)
         {
             favoritesOnly = false;
-            CategoryBox.SelectedValue = CategoryBox.SelectedValue as string == "@favorites" ? "" : "@favorites";
+            CategoryBox.SelectedValue = !fromHome && CategoryBox.SelectedValue as string == "@favorites" ? "" : "@favorites";
         }
         else
         {
-            favoritesOnly = !favoritesOnly;
+            favoritesOnly = fromHome || !favoritesOnly;
             CategoryBox.SelectedValue = "";
         }
         UpdateNavigation();
@@ -304,11 +310,15 @@ public partial class MainWindow : Window
         }
         Persist();
         FavoriteButton.Content = session.Favorites.Contains(item.Key) ? "★  Favoritado" : "☆  Favoritar";
-        // The visible list is re-filtered only when it is limited to favorites, so an unfavorited
-        // item leaves the view at once.
+        // The visible list is re-filtered when it is limited to favorites, so an unfavorited item
+        // leaves the view at once; otherwise it is redrawn, so the star follows.
         if (favoritesOnly || CategoryBox.SelectedValue as string == "@favorites")
         {
             ApplyFilter();
+        }
+        else
+        {
+            ItemsList.Items.Refresh();
         }
     }
 

@@ -344,6 +344,9 @@ namespace BrineNor.Windows
 
         public void PreparePlaybackPreview()
         {
+            // The controls play over the live list, so Início gives way to the live section; the
+            // demo's small catalogue loads synchronously.
+            if (homeVisible) LoadSectionAsync(ContentKind.Live);
             // The channel queue is taken from the live items in the list as currently filtered, so
             // stepping follows what the viewer sees.
             channelQueue = ItemsList.Items.OfType<CatalogItem>().Where(i => i.Kind == ContentKind.Live).ToArray();
@@ -658,7 +661,7 @@ namespace BrineNor.Windows
             {
                 UpdateMessage.Text = "Download cancelado. Você pode tentar novamente.";
             }
-            catch (Exception ex) when (ex is IOException or HttpRequestException or UnauthorizedAccessException or CryptographicException)
+            catch (Exception ex) when (ex is IOException or InvalidDataException or HttpRequestException or UnauthorizedAccessException or CryptographicException)
             {
                 UpdateMessage.Text = "Não foi possível verificar a atualização. Nenhum arquivo da versão atual foi substituído. Tente novamente.";
             }

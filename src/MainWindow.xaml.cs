@@ -124,6 +124,9 @@ namespace BrineNor.Windows
             void Assert(string name, bool passed) => checks.Add(new { name, passed });
             try
             {
+                // The demo opens on Início; the checks below run on its live section.
+                await LoadSectionAsync(ContentKind.Live, false);
+                await filtering;
                 // Yielding at ApplicationIdle lets layout and window-state changes settle before
                 // bounds and sizes are read.
                 await Dispatcher.Yield(DispatcherPriority.ApplicationIdle);
@@ -232,6 +235,14 @@ namespace BrineNor.Windows
         private async void HomeClick(object sender, RoutedEventArgs e)
         {
             await LoadHomeAsync();
+        }
+
+        private void HomeMouseWheel(object sender, MouseWheelEventArgs e)
+        {
+            // Each rail's horizontal ScrollViewer would take the wheel; the dashboard scrolls
+            // first and marks it handled, so the wheel over a rail moves Início up and down.
+            HomeDashboard.ScrollToVerticalOffset(HomeDashboard.VerticalOffset - e.Delta);
+            e.Handled = true;
         }
 
         private async Task<Catalog> HomeCatalogAsync(ContentKind kind, bool refresh)
