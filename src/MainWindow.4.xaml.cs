@@ -284,6 +284,14 @@ public partial class MainWindow
         return catalogCancellation = CancellationTokenSource.CreateLinkedTokenSource(lifetime.Token);
     }
 
+    /// <summary>
+    /// Groups the live channels. As in ApplyFilterAsync, small sources (the demo among them, so a
+    /// preview renders the live list and the home rails) are grouped on the UI thread, and the
+    /// returned task is then already complete; larger ones go to the thread pool.
+    /// </summary>
+    static Task<Catalog> BuildLiveAsync(Catalog source, CancellationToken token) =>
+        source.Items.Count < 100 ? Task.FromResult(LiveCatalog.Build(source, token)) : Task.Run(() => LiveCatalog.Build(source, token), token);
+
     async Task LoadSectionAsync(ContentKind kind, bool refresh = false)
     {
         if (closing) return;
@@ -348,10 +356,9 @@ public partial class MainWindow
             }
             if (request.IsCancellationRequested || closing) return;
             // The raw catalog is cached per kind. The live grouping below is rebuilt from it on
-            // each load; as in LoadHomeAsync, small sources (the demo among them, so a preview
-            // renders the live list) are grouped on the UI thread.
+            // each load.
             cache[kind] = loaded;
-            var display = kind != ContentKind.Live ? loaded : loaded.Items.Count < 100 ? LiveCatalog.Build(loaded, token) : await Task.Run(() => LiveCatalog.Build(loaded, token), token);
+            var display = kind == ContentKind.Live ? await BuildLiveAsync(loaded, token) : loaded;
             if (request.IsCancellationRequested || closing) return;
             // Live entries are grouped into items with several variants. If any variant key is a
             // favourite, the grouped item's own key is added too, so the favourites filter still

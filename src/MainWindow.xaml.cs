@@ -278,9 +278,8 @@ namespace BrineNor.Windows
                 var loaded = await Task.WhenAll(HomeCatalogAsync(ContentKind.Live, refresh), HomeCatalogAsync(ContentKind.Movie, refresh), HomeCatalogAsync(ContentKind.Series, refresh));
                 if (request.IsCancellationRequested || closing) return;
                 // Channels are grouped as in the live section, so their keys are the ones that
-                // history and the section use. As in ApplyFilterAsync, small sources (the demo
-                // among them, so a preview renders its rails) stay on the UI thread.
-                var live = (loaded[0].Items.Count < 100 ? LiveCatalog.Build(loaded[0], token) : await Task.Run(() => LiveCatalog.Build(loaded[0], token), token)).Items;
+                // history and the section use.
+                var live = (await BuildLiveAsync(loaded[0], token)).Items;
                 if (request.IsCancellationRequested || closing) return;
                 var movies = loaded[1].Items;
                 var series = loaded[2].Items;
