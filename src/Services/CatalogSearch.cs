@@ -12,7 +12,7 @@ public static class CatalogSearch
         HashSet<string>? favorites, CancellationToken ct,
         Dictionary<string, long>? recent = null)
     {
-        var r = new List<CatalogItem>();
+        var matches = new List<CatalogItem>();
 
         for (var i = 0; i < source.Count; i++)
         {
@@ -59,18 +59,18 @@ public static class CatalogSearch
                 }
             }
 
-            r.Add(item);
+            matches.Add(item);
         }
 
         if (category == "@recent")
         {
             // Items with no recorded view sort as 0, last. Only the 20 most recent are kept.
-            return r.OrderByDescending(i => recent?.GetValueOrDefault(i.Key) ?? 0).Take(20).ToArray();
+            return matches.OrderByDescending(i => recent?.GetValueOrDefault(i.Key) ?? 0).Take(20).ToArray();
         }
         if (category == "Futebol")
         {
-            return [.. r.OrderBy(i => LiveCatalog.Fame("Futebol", i.Title))];
+            return [.. matches.OrderBy(i => LiveCatalog.Fame("Futebol", i.Title))];
         }
-        return r.ToArray();
+        return matches.ToArray();
     }
 }

@@ -101,14 +101,14 @@ public static class LiveCatalog
     public static (string Key, string Title) Identity(string raw)
     {
         var normalized = Clean(raw);
-        var raw_words = normalized.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+        var rawWords = normalized.Split(' ', StringSplitOptions.RemoveEmptyEntries);
         // "A x B" is the match event itself. It is checked ahead of the network lookup below, so a broadcaster word --
         // "SporTV x America MG" -- must not fold the fixture into the broadcaster's channel.
         if (Regex.IsMatch(normalized, @"\s(?:x|vs)\s"))
         {
             return (normalized, Title(normalized));
         }
-        var networkWord = raw_words.FirstOrDefault(Data.Networks.ContainsKey);
+        var networkWord = rawWords.FirstOrDefault(Data.Networks.ContainsKey);
         var network = networkWord is null ? null : Data.Networks[networkWord];
 
         // A member of a known national network: canonicalize so Globo Capital and Globo Rio are one channel.
@@ -156,7 +156,7 @@ public static class LiveCatalog
                 // That lets each word be removed from the name separately when looking for
                 // leftovers.
                 var aliases = region.Alias.Split(' ').ToHashSet();
-                var others = raw_words
+                var others = rawWords
                     .Where(w => w != networkWord && w != "tv" && w != "rede"
                         && !aliases.Contains(Fold(w).ToLowerInvariant()))
                     .ToArray();
@@ -172,9 +172,9 @@ public static class LiveCatalog
             }
 
             // Any other national broadcaster or local feed: the network owns the channel, the rest is the name.
-            var rest_words = string.Join(' ', raw_words.Where(w => w != networkWord && w != "tv" && w != "rede"));
+            var restWords = string.Join(' ', rawWords.Where(w => w != networkWord && w != "tv" && w != "rede"));
             // Trim covers a name that was only the network word, where the rest is empty.
-            return ($"{network}|{rest_words}", $"{network} {Title(rest_words)}".Trim());
+            return ($"{network}|{restWords}", $"{network} {Title(restWords)}".Trim());
         }
 
         if (normalized.Length > 0)
@@ -228,10 +228,10 @@ public static class LiveCatalog
         }
 
         // Feeds the network broadcasts regardless of plant, and a generic head end with no local choice to suppress.
-        var aliases = parts[1].Split(' ');
+        var words = parts[1].Split(' ');
         // These are whole-word checks on the plant part, so "sports" inside a longer word does not
         // exempt it.
-        if (aliases.Any(w => w is "nacional" or "sports" or "news"))
+        if (words.Any(w => w is "nacional" or "sports" or "news"))
         {
             return false;
         }

@@ -102,7 +102,7 @@ public sealed class WindowsUpdates
         if (File.Exists(destination)) existing = new FileInfo(destination).Length;
         // A partial file larger than expected cannot be a valid prefix, so it is deleted.
         if (existing > update.SizeBytes) { File.Delete(destination); existing = 0; }
-        var quality = new StableDownloadScheduler(bufferBytes);
+        var scheduler = new StableDownloadScheduler(bufferBytes);
         for (var attempt = 1; attempt <= maximumAttempts; attempt++)
         {
             HttpRequestMessage? request = null; HttpResponseMessage? response = null; Stream? source = null; FileStream? output = null;
@@ -127,11 +127,11 @@ public sealed class WindowsUpdates
                 if (source.CanSeek) declared = Math.Min(declared, source.Length - source.Position);
                 if (declared <= 0 || declared > update.SizeBytes - existing) throw new InvalidDataException("Tamanho da resposta inválido.");
                 output = new FileStream(destination, FileMode.Append, FileAccess.Write, FileShare.Read, 128 * 1024, FileOptions.Asynchronous);
-                var buffer = new byte[quality.RecommendedBufferBytes]; long total = 0; long lastNotify = 0; var lastPercent = -1;
+                var buffer = new byte[scheduler.RecommendedBufferBytes]; long total = 0; long lastNotify = 0; var lastPercent = -1;
                 var started = Environment.TickCount64; long measuredBytes = 0; var measurementStarted = started;
                 while (total < declared)
                 {
-                    var requestedSegment = (int)Math.Min(quality.RecommendedBufferBytes, declared - total);
+                    var requestedSegment = (int)Math.Min(scheduler.RecommendedBufferBytes, declared - total);
                     // Each read has its own two-minute limit linked to the caller's token, so one
                     // stalled read cannot use up the whole 25-minute budget.
                     using var limit = new CancellationTokenSource(TimeSpan.FromMinutes(2));
@@ -150,7 +150,7 @@ public sealed class WindowsUpdates
                         var bytesPerSecond = (long)Math.Min(long.MaxValue, measuredBytes * 1000 / milliseconds);
                         // The fraction complete counts only bytes written in this attempt against
                         // the full package size, and it is clamped to 1.
-                        quality.Observe(bytesPerSecond, Math.Min(1d, (double)(output.Length - existing) / update.SizeBytes));
+                        scheduler.Observe(bytesPerSecond, Math.Min(1d, (double)(output.Length - existing) / update.SizeBytes));
                         measurementStarted = now; measuredBytes = 0;
                     }
                 }
@@ -165,12 +165,12 @@ public sealed class WindowsUpdates
                 // appended bytes. The next Range request then resumes from what is really on disk.
                 existing = File.Exists(destination) ? new FileInfo(destination).Length : 0;
                 if (existing > update.SizeBytes) { File.Delete(destination); existing = 0; }
-                quality.OnStall();
+                scheduler.OnStall();
                 // Size and truncation errors are not retried, because repeating the request would
                 // not change the answer. Only network and timeout faults use the remaining
                 // attempts.
                 if (attempt == maximumAttempts || ex is InvalidDataException) throw new InvalidDataException("Download incompleto após tentativas seguras.", ex);
-                await Task.Delay(quality.RetryDelayMilliseconds(attempt), ct).ConfigureAwait(false);
+                await Task.Delay(scheduler.RetryDelayMilliseconds(attempt), ct).ConfigureAwait(false);
             }
             finally { output?.Dispose(); source?.Dispose(); response?.Dispose(); request?.Dispose(); }
         }
