@@ -26,7 +26,7 @@ public partial class MainWindow
     /// <summary>
     /// A font size: the short window's placeholder icon and the library title share it.
     /// </summary>
-    const double PosterPageSize = 34;
+    const double TitleFontSize = 34;
     bool demo;
     readonly bool preview;
     readonly SessionStore store = new();

@@ -32,7 +32,7 @@ public partial class MainWindow : Window
         compact = width < 1150;
         bool shortWindow = height < 760;
         PlayerPlaceholder.Margin = new Thickness(shortWindow ? 10 : 20);
-        PlaceholderIcon.FontSize = shortWindow ? PosterPageSize : 46;
+        PlaceholderIcon.FontSize = shortWindow ? TitleFontSize : 46;
         PlaceholderTitle.FontSize = shortWindow ? 14 : 17;
         PlaceholderHint.Visibility = shortWindow ? Visibility.Collapsed : Visibility.Visible;
         bool narrowActivation = width < 1000;
@@ -74,7 +74,7 @@ public partial class MainWindow : Window
         ApplyVideoSizing();
         UpdateNavigation();
         DetailsPosterColumn.Width = new GridLength(compact ? 170 : 230);
-        LibraryTitle.FontSize = compact ? 24 : PosterPageSize;
+        LibraryTitle.FontSize = compact ? 24 : TitleFontSize;
         SearchPanel.ColumnDefinitions[1].Width = new GridLength(compact ? 210 : 260);
         UpdateContentView();
     }
@@ -299,7 +299,7 @@ public partial class MainWindow : Window
         PosterEmptyMessage.Text = loading ? "Carregando seu catálogo…" : "Nenhum título encontrado com estes filtros.";
         // Refocusing waits for Loaded priority so the newly generated row containers exist when
         // the focused poster is searched for.
-        if (focusedPosterKey is not null) Dispatcher.BeginInvoke(FocusRememberedPoster, System.Windows.Threading.DispatcherPriority.Loaded);
+        if (focusedPosterKey is not null) Dispatcher.BeginInvoke(FocusRememberedPoster, DispatcherPriority.Loaded);
     }
 
     private void PosterListSizeChanged(object sender, SizeChangedEventArgs e)
@@ -333,13 +333,12 @@ public partial class MainWindow : Window
         if (e.Key is not (Key.Left or Key.Right or Key.Up or Key.Down)) return;
         int index = Array.FindIndex(libraryItems, value => value.Key == item.Key);
         if (index < 0) return;
-        int columns = posterColumns;
         int next = e.Key switch
         {
             Key.Left => index - 1,
             Key.Right => index + 1,
-            Key.Up => index - columns,
-            _ => index + columns
+            Key.Up => index - posterColumns,
+            _ => index + posterColumns
         };
         // Clamping keeps arrow navigation inside the list: Up on the first row goes to item 0 and
         // Down on the last row goes to the final item. When no move results, the key is left
@@ -376,7 +375,7 @@ public partial class MainWindow : Window
     {
         if (index < 0 || index >= libraryItems.Length) return;
         focusedPosterKey = libraryItems[index].Key;
-        Dispatcher.BeginInvoke(FocusRememberedPoster, System.Windows.Threading.DispatcherPriority.Loaded);
+        Dispatcher.BeginInvoke(FocusRememberedPoster, DispatcherPriority.Loaded);
     }
 
     private static IEnumerable<T> FindVisualChildren<T>(DependencyObject root) where T : DependencyObject
@@ -394,9 +393,8 @@ public partial class MainWindow : Window
         focusedPosterKey = item.Key;
         // Any previous details request is cancelled so a slow earlier response cannot overwrite
         // the item now being opened.
-        var detailCancellation = detailsCancellation;
-        detailCancellation?.Cancel();
-        detailCancellation?.Dispose();
+        detailsCancellation?.Cancel();
+        detailsCancellation?.Dispose();
         // Linking to the window lifetime also cancels the request when the window closes.
         var request = CancellationTokenSource.CreateLinkedTokenSource(lifetime.Token);
         var token = request.Token;

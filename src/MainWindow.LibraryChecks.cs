@@ -19,7 +19,7 @@ public partial class MainWindow : Window
     /// </summary>
     public async Task VerifyLibraryAsync(string output)
     {
-        System.IO.Directory.CreateDirectory(output);
+        Directory.CreateDirectory(output);
         var checks = new List<object>();
 
         void Check(string name, bool passed, int? value = null)
@@ -31,18 +31,18 @@ public partial class MainWindow : Window
         {
             libraryVerification = true;
             var saved = store.Load();
-            AccessResult result = await new BrineNor.Windows.Services.ActivationClient(activationHttp).LoadAsync(saved, lifetime.Token);
+            AccessResult result = await new ActivationClient(activationHttp).LoadAsync(saved, lifetime.Token);
             Check("authorized-account", result.State == AccessState.Ready && result.Account != null);
             account = result.Account;
-            provider = new BrineNor.Windows.Services.XtreamClient(catalogHttp, account);
-            session.Favorites = Enumerable.ToHashSet(saved.Favorites);
+            provider = new XtreamClient(catalogHttp, account);
+            session.Favorites = saved.Favorites.ToHashSet();
             session.Progress = new Dictionary<string, long>(saved.Progress);
             session.Durations = new Dictionary<string, long>(saved.Durations);
-            session.Watched = Enumerable.ToHashSet(saved.Watched);
+            session.Watched = saved.Watched.ToHashSet();
             session.Recent = new Dictionary<string, long>(saved.Recent);
-            session.AccountFingerprint = BrineNor.Windows.Services.SessionStore.Fingerprint(account);
+            session.AccountFingerprint = SessionStore.Fingerprint(account);
             AccessLabel.Text = "●  Acesso autorizado";
-            WindowState = System.Windows.WindowState.Normal;
+            WindowState = WindowState.Normal;
             Width = 1440.0;
             Height = 960.0;
 
@@ -59,7 +59,7 @@ public partial class MainWindow : Window
                 // Builds the expected list with the same filter the UI uses, passing the
                 // favourites set only for the "@favorites" category. The check then compares keys
                 // in order, so a reordering also counts as a failure.
-                CatalogItem[] expected = CatalogSearch.Filter(catalog.Items, category.Id, "", category.Id == "@favorites" ? session.Favorites : null, default(CancellationToken), session.Recent);
+                CatalogItem[] expected = CatalogSearch.Filter(catalog.Items, category.Id, "", category.Id == "@favorites" ? session.Favorites : null, default, session.Recent);
                 Check("channel-filter-" + category.Name, ItemsList.Items.Cast<CatalogItem>().Select(i => i.Key).SequenceEqual(expected.Select(i => i.Key)), expected.Length);
             }
 
@@ -103,11 +103,11 @@ public partial class MainWindow : Window
             await LoadSectionAsync(ContentKind.Movie, true);
             await filtering;
             // Yields at ApplicationIdle so layout and visibility settle before IsVisible is read.
-            await System.Windows.Threading.Dispatcher.Yield(DispatcherPriority.ApplicationIdle);
+            await Dispatcher.Yield(DispatcherPriority.ApplicationIdle);
             Check("movie-grid-hides-preview", PosterBrowser.IsVisible && PlayerPanel.Visibility == Visibility.Collapsed && CatalogListPanel.Visibility == Visibility.Collapsed);
             // Rows are virtualised, so the row count is the ceiling of items divided by
             // posterColumns. For example, 100 movies in 6 columns gives 17 rows.
-            Check("movie-grid-virtualized-rows", PosterItems.Items.Count == (int)Math.Ceiling((double)catalog.Items.Count / (double)posterColumns), catalog.Items.Count);
+            Check("movie-grid-virtualized-rows", PosterItems.Items.Count == (int)Math.Ceiling((double)catalog.Items.Count / posterColumns), catalog.Items.Count);
             Check("movie-grid-continuous", libraryItems.Length == catalog.Items.Count && PosterItems.Items.Count < libraryItems.Length, libraryItems.Length);
 
             Category movieCategory = catalog.Categories.First();
@@ -164,14 +164,14 @@ public partial class MainWindow : Window
             RenderLibraryImage(output, "serie-temporadas.png");
             Check("series-cast-and-synopsis-shown", LibraryCast.Text == libraryDetails.Item.Cast && LibraryPlot.Text == libraryDetails.Item.Plot && LibraryCast.Text.Length > 0);
             DetailsScroll.ScrollToBottom();
-            await System.Windows.Threading.Dispatcher.Yield(DispatcherPriority.ApplicationIdle);
+            await Dispatcher.Yield(DispatcherPriority.ApplicationIdle);
             RenderLibraryImage(output, "serie-episodios.png");
 
             // Shrinks the window to a compact size to check that the season controls and episode
             // list still fit inside Root.
             Width = 900.0;
             Height = 600.0;
-            await System.Windows.Threading.Dispatcher.Yield(DispatcherPriority.ApplicationIdle);
+            await Dispatcher.Yield(DispatcherPriority.ApplicationIdle);
             Check("compact-season-controls-fit", SeasonBox.ActualWidth > 0.0 && EpisodesList.ActualWidth < Root.ActualWidth && EpisodesList.ActualWidth > 500.0);
             RenderLibraryImage(output, "serie-compacta.png");
         }

@@ -322,7 +322,7 @@ namespace BrineNor.Windows
         {
             if (sender is not Button { Tag: CatalogItem item }) return;
             homeVisible = false;
-            await LoadSectionAsync(item.Kind == ContentKind.Live ? ContentKind.Live : item.Kind, false);
+            await LoadSectionAsync(item.Kind, false);
             // Matches by Key or Id in the freshly loaded section and falls back to the card's own
             // item if neither is found.
             var target = catalog.Items.FirstOrDefault(i => i.Key == item.Key || i.Id == item.Id) ?? item;
@@ -331,7 +331,6 @@ namespace BrineNor.Windows
             else await ShowLibraryDetailsAsync(target);
         }
 
-        // Lightweight responsiveness without creating a second business-logic branch.
         private void RootSizeChanged(object sender, SizeChangedEventArgs e)
         {
             UpdateLayoutForSize(e.NewSize.Width, e.NewSize.Height);
