@@ -18,7 +18,6 @@ using System.Windows.Input;
 using System.Windows.Threading;
 using System.Windows.Media;
 using LibVLCSharp.Shared;
-using Media = LibVLCSharp.Shared.Media;
 
 namespace BrineNor.Windows;
 

@@ -19,7 +19,6 @@ using System.Net.NetworkInformation;
 using System.Windows.Threading;
 using LibVLCSharp.Shared;
 using BrineNor.Windows.Services;
-using WpfMessageBox = System.Windows.MessageBox;
 
 namespace BrineNor.Windows;
 

@@ -8,7 +8,6 @@ using System.Windows.Threading;
 using BrineNor.Windows.Controls;
 using BrineNor.Windows.Services;
 using LibVLCSharp.Shared;
-using WpfMedia = System.Windows.Media;
 namespace BrineNor.Windows;
 
 public partial class MainWindow : Window
